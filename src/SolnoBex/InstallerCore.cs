@@ -153,25 +153,7 @@ internal static class Program
             // An uninstaller inside the target folder would delete itself, so it relaunches from
             // elsewhere. FromTemp marks the relaunched copy.
             if (o.Uninstall && !o.FromTemp && IsInside(Environment.ProcessPath!, o.Target)) return InstallEngine.RelaunchUninstaller(o);
-            if (o.Silent)
-            {
-                Bootstrap.Prepare(o, _ => { });
-                var engine = new InstallEngine(o, _ => { }, _ => false);
-                if (o.Uninstall) engine.Uninstall();
-                else
-                {
-                    // System checks and extraction run only when the installed copy is not already
-                    // "current". Extraction then points Source at the unpacked files.
-                    if (engine.InstallDisposition() != "current")
-                    {
-                        SystemGuard.Require(o, package is not null);
-                        if (package is not null) o.Source = package.Extract();
-                    }
-                    // This engine is built after Source may have been changed by extraction.
-                    new InstallEngine(o, _ => { }, _ => false).Install();
-                }
-                SetupLog.Write("complete"); return 0;
-            }
+            if (o.Silent) { Run(o, package, _ => { }, _ => false); return 0; }
             ApplicationConfiguration.Initialize();
             Application.Run(new SetupForm(o));
             return Environment.ExitCode;
@@ -203,6 +185,29 @@ internal static class Program
                     ProductLanguage.Text(ex.Message, ProductLanguage.SystemCode), "SYVIREN", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
+    }
+
+    /// <summary>
+    /// The steps of an install or uninstall, shared by silent runs and the window.
+    /// </summary>
+    internal static void Run(Options o, EmbeddedPackage? package, Action<(long Done, long Total, string Name)> progress, Func<string, bool> confirm)
+    {
+        Bootstrap.Prepare(o, progress);
+        var engine = new InstallEngine(o, progress, confirm);
+        if (o.Uninstall) engine.Uninstall();
+        else
+        {
+            // System checks and extraction run only when the installed copy is not already
+            // "current". Extraction then points Source at the unpacked files.
+            if (engine.InstallDisposition() != "current")
+            {
+                SystemGuard.Require(o, package is not null);
+                if (package is not null) o.Source = package.Extract();
+            }
+            // This engine is built after Source may have been changed by extraction.
+            new InstallEngine(o, progress, confirm).Install();
+        }
+        SetupLog.Write("complete");
     }
 
     internal static bool UseServer(Options o, string[] args)
