@@ -21,7 +21,7 @@ if [ "$1" = --window ]; then
   shift
   # Uses the display that is set, else a new Xvfb one.
   if [ -z "$DISPLAY" ]; then exec xvfb-run -a -s '-screen 0 1024x768x24' "$0" --window "$@"; fi
-  app='HKCU\Software\Wine\AppDefaults\'"$(basename "$1")"
+  app='HKCU\Software\Wine\AppDefaults\'"${1##*[\\/]}"
   wine reg add "$app" /v Version /d win81 /f </dev/null >/dev/null 2>&1
   # A Wine desktop started without a display keeps windows from opening: wait until it ends.
   wineserver -w
