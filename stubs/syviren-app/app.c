@@ -1,6 +1,6 @@
 /* Stand-in for SYVIREN.exe, the desktop app that SolnoBex installs; the real app is not here.
-   It keeps running until it is started again with "--cmd quit" (what the installer sends), and
-   notes each start and quit in %TEMP%\SYVIREN-standin.log so a launch and a close can be seen.
+   It keeps running until the same exe is started again with "--cmd quit" (what the installer
+   sends), and notes each start and quit in %TEMP%\SYVIREN-standin.log so a launch and a close can be seen.
    build.sh gives each build its version resource. */
 #include <windows.h>
 #include <stdio.h>
@@ -18,11 +18,15 @@ static void note(const char *what)
 
 int main(int argc, char **argv)
 {
-    HANDLE quit = CreateEventA(NULL, TRUE, FALSE, "Local\\SYVIREN-standin-quit");
+    /* One quit event per installed copy: named after this exe's path. */
+    char name[MAX_PATH + 32] = "Local\\SYVIREN-standin-quit:";
+    GetModuleFileNameA(NULL, name + strlen(name), MAX_PATH);
+    for (char *c = name + 6; *c; c++) if (*c == '\\') *c = '/';
+    HANDLE quit = CreateEventA(NULL, TRUE, FALSE, name);
     if (argc > 2 && strcmp(argv[1], "--cmd") == 0 && strcmp(argv[2], "quit") == 0)
     {
-        SetEvent(quit);
         note("quit sent by");
+        SetEvent(quit);
         return 0;
     }
     note("started");
