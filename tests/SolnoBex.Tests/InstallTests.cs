@@ -50,14 +50,16 @@ public class InstallTests
         Assert.Contains("already current; installation skipped", again.Log);
     }
 
-    [Fact]
-    public void TestTargetOutsideTempIsRefused()
+    /// <summary>A silent test install to this target (Windows spelling) exits 1 and logs the reason.</summary>
+    static void Refused(string target, string source, string says)
     {
-        var source = Wine.AppFolder("1.0.0.0");
-        var run = Wine.Run(Wine.Installer, "/silent", "/test", "/target", @"C:\SolnoBexOutsideTemp\T", "/source", Wine.Win(source));
+        var run = Wine.Run(Wine.Installer, "/silent", "/test", "/target", target, "/source", Wine.Win(source));
         Assert.Equal(1, run.Code);
-        Assert.Contains("Test target must be under TEMP", run.Log);
+        Assert.Contains(says, run.Log);
     }
+
+    [Fact]
+    public void TestTargetOutsideTempIsRefused() => Refused(@"C:\SolnoBexOutsideTemp\T", Wine.AppFolder("1.0.0.0"), "Test target must be under TEMP");
 
     [Theory]
     [InlineData("/verify-routing", "ROUTING 7 PASS / 0 FAIL")]
@@ -71,15 +73,17 @@ public class InstallTests
     }
 
     [Fact]
-    public void UnsafeOrOverlappingTargetsAreRefused()
+    public void UnsafeOverlappingOrReparseTargetsAreRefused()
     {
         var source = Wine.AppFolder("1.0.0.0");
-        var unsafeRun = Wine.Run(Wine.Installer, "/silent", "/test", "/target", @"C:\x", "/source", Wine.Win(source));
-        Assert.Equal(1, unsafeRun.Code);
-        Assert.Contains("Unsafe install target", unsafeRun.Log);
-        var overlap = Wine.Run(Wine.Installer, "/silent", "/test", "/target", Wine.Win(Path.Combine(source, "inside")), "/source", Wine.Win(source));
-        Assert.Equal(1, overlap.Code);
-        Assert.Contains("overlaps the package folder", overlap.Log);
+        Refused(@"C:\x", source, "Unsafe install target");
+        Refused(Wine.Win(Path.Combine(source, "inside")), source, "overlaps the package folder");
         Assert.False(Directory.Exists(Path.Combine(source, "inside")));
+        // Wine shows a Unix symbolic link as a reparse point.
+        var elsewhere = Directory.CreateDirectory(Path.Combine(Wine.NewFolder(), "elsewhere")).FullName;
+        var link = Path.Combine(Wine.NewFolder(), "T");
+        Directory.CreateSymbolicLink(link, elsewhere);
+        Refused(Wine.Win(link), source, "Target is a reparse point");
+        Assert.Empty(Directory.EnumerateFileSystemEntries(elsewhere));
     }
 }
