@@ -73,11 +73,16 @@ internal sealed class SetupForm : Form
         cancel.Text = T("Cancel");
     }
 
+    void Enable(bool on)
+    {
+        foreach (Control control in new Control[] { language, folder, browse, option, run, cancel }) control.Enabled = on;
+    }
+
     async void Start()
     {
         o.Target = folder.Text;
         if (o.Uninstall) o.RemoveData = option.Checked; else o.DesktopShortcut = option.Checked;
-        foreach (Control control in new Control[] { language, folder, browse, option, run, cancel }) control.Enabled = false;
+        Enable(false);
         status.Text = T("Working…");
         void Progress((long Done, long Total, string Name) step) => BeginInvoke(() =>
         {
@@ -100,7 +105,7 @@ internal sealed class SetupForm : Form
             Environment.ExitCode = 1;
             status.Text = T(SetupErrors.Advice(ex));
             MessageBox.Show(this, status.Text, "SYVIREN", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            foreach (Control control in new Control[] { language, folder, browse, option, run, cancel }) control.Enabled = true;
+            Enable(true);
         }
     }
 
