@@ -50,6 +50,8 @@ public class PackageTests
         Assert.Equal(0, update.Code);
         Assert.Equal(File.ReadAllBytes(Wine.App("2.0.0.0")), File.ReadAllBytes(Path.Combine(target, "SYVIREN.exe")));
         Assert.Equal("2.0.0.0", Wine.Version(target));
+        // Uninstall.exe is the packaged installer without its package.
+        Assert.Equal(File.ReadAllBytes(Wine.Installer), File.ReadAllBytes(Path.Combine(target, "Uninstall.exe")));
         Assert.True(File.Exists(Path.Combine(target, "only2.txt")));
         Assert.False(File.Exists(Path.Combine(target, "only1.txt")));
         Assert.Equal("mine", File.ReadAllText(Path.Combine(target, "notes", "n.md")));
