@@ -153,7 +153,7 @@ internal static class Program
             // An uninstaller inside the target folder would delete itself, so it relaunches from
             // elsewhere. FromTemp marks the relaunched copy.
             if (o.Uninstall && !o.FromTemp && IsInside(Environment.ProcessPath!, o.Target)) return InstallEngine.RelaunchUninstaller(o);
-            if (o.Silent) { Run(o, package, _ => { }, _ => false); return 0; }
+            if (o.Silent) { Run(o, o.Package, _ => { }, _ => false); return 0; }
             ApplicationConfiguration.Initialize();
             Application.Run(new SetupForm(o));
             return Environment.ExitCode;

@@ -6,21 +6,23 @@ namespace SolnoBex.Tests;
 /// <summary>Installs that fetch the latest package from the update server stand-in.</summary>
 public class BootstrapTests
 {
+    /// <summary>Through a packaged installer carrying v1: what the server serves is installed, not the embedded package.</summary>
     [Fact]
     public void TestInstallFetchesTheLatestPackage()
     {
         using var server = new UpdateServer();
         var target = Path.Combine(Wine.NewFolder(), "T");
+        var setup = Wine.Package(Wine.AppFolder("1.0.0.0"), "1.0.0.0", Path.Combine(Wine.NewFolder(), "Setup.exe"));
         string[] install = ["/silent", "/test", "/target", Wine.Win(target)];
 
         server.Serve(Wine.AppFolder("1.0.0.0"), "1.0.0.0");
-        Assert.Equal(0, Wine.Start(Wine.Installer, install, environment: server.Environment).Code);
+        Assert.Equal(0, Wine.Start(setup, install, environment: server.Environment).Code);
         Assert.Equal(File.ReadAllBytes(Wine.App("1.0.0.0")), File.ReadAllBytes(Path.Combine(target, "SYVIREN.exe")));
         Assert.Equal(File.ReadAllBytes(Path.Combine(server.Folder, "SYVIREN.package")),
             File.ReadAllBytes(Path.Combine(Wine.DataFolder(target), "setup-cache", "SYVIREN.package")));
 
         server.Serve(Wine.AppFolder("2.0.0.0"), "2.0.0.0");
-        Assert.Equal(0, Wine.Start(Wine.Installer, install, environment: server.Environment).Code);
+        Assert.Equal(0, Wine.Start(setup, install, environment: server.Environment).Code);
         Assert.Equal("2.0.0.0", Wine.Version(target));
         Assert.Equal(File.ReadAllBytes(Wine.App("2.0.0.0")), File.ReadAllBytes(Path.Combine(target, "SYVIREN.exe")));
     }
