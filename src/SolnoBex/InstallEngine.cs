@@ -378,7 +378,7 @@ sealed class InstallEngine
             if(oldDesktop){Shortcut.Create(DesktopLink,app,target);SetupLog.Write("shortcut "+DesktopLink);}
         }
         else if(o.DesktopShortcut){Shortcut.Create(DesktopLink,app,target);SetupLog.Write("shortcut "+DesktopLink);}
-        else if(File.Exists(DesktopLink)){File.Delete(DesktopLink);SetupLog.Write("remove desktop shortcut "+DesktopLink);}
+        else if(OpensHere(DesktopLink)){File.Delete(DesktopLink);SetupLog.Write("remove desktop shortcut "+DesktopLink);}
         RemoveOldShortcuts();
     }
     /// <summary>
@@ -419,8 +419,8 @@ sealed class InstallEngine
         if(!File.Exists(MarkerPath)) throw new InvalidOperationException("This folder has no SYVIREN installer marker");
         StopRunningApp();
         if(o.RemoveData){SafeDelete(dataPath);SetupLog.Write(@"remove data "+dataPath);}else SetupLog.Write(@"keep data "+dataPath);
-        if(File.Exists(StartLink)){File.Delete(StartLink);SetupLog.Write(@"remove shortcut "+StartLink);}
-        if(File.Exists(DesktopLink)){File.Delete(DesktopLink);SetupLog.Write(@"remove shortcut "+DesktopLink);}
+        if(OpensHere(StartLink)){File.Delete(StartLink);SetupLog.Write(@"remove shortcut "+StartLink);}
+        if(OpensHere(DesktopLink)){File.Delete(DesktopLink);SetupLog.Write(@"remove shortcut "+DesktopLink);}
         RemoveOldShortcuts();
         using(var run=Registry.CurrentUser.OpenSubKey(RegPath(RunPath),true))foreach(string name in new[]{"SYVIREN","Sydeza LK"})run?.DeleteValue(name,false);
         using(var approved=Registry.CurrentUser.OpenSubKey(RegPath(ApprovedPath),true))foreach(string name in new[]{"SYVIREN","Sydeza LK"})approved?.DeleteValue(name,false);
