@@ -153,7 +153,7 @@ internal static class Program
             // An uninstaller inside the target folder would delete itself, so it relaunches from
             // elsewhere. FromTemp marks the relaunched copy.
             if (o.Uninstall && !o.FromTemp && IsInside(Environment.ProcessPath!, o.Target)) return InstallEngine.RelaunchUninstaller(o);
-            if (o.Silent) { Run(o, o.Package, _ => { }, _ => false); return 0; }
+            if (o.Silent) { Run(o, _ => { }, _ => false); return 0; }
             ApplicationConfiguration.Initialize();
             Application.Run(new SetupForm(o));
             return Environment.ExitCode;
@@ -190,7 +190,7 @@ internal static class Program
     /// <summary>
     /// The steps of an install or uninstall, shared by silent runs and the window.
     /// </summary>
-    internal static void Run(Options o, EmbeddedPackage? package, Action<(long Done, long Total, string Name)> progress, Func<string, bool> confirm)
+    internal static void Run(Options o, Action<(long Done, long Total, string Name)> progress, Func<string, bool> confirm)
     {
         Bootstrap.Prepare(o, progress);
         var engine = new InstallEngine(o, progress, confirm);
@@ -201,8 +201,8 @@ internal static class Program
             // "current". Extraction then points Source at the unpacked files.
             if (engine.InstallDisposition() != "current")
             {
-                SystemGuard.Require(o, package is not null);
-                if (package is not null) o.Source = package.Extract();
+                SystemGuard.Require(o, o.Package is not null);
+                if (o.Package is not null) o.Source = o.Package.Extract();
             }
             // This engine is built after Source may have been changed by extraction.
             new InstallEngine(o, progress, confirm).Install();

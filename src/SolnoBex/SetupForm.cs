@@ -92,7 +92,7 @@ internal sealed class SetupForm : Form
         bool Confirm(string question) => Invoke(() => MessageBox.Show(this, T(question), "SYVIREN", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
         try
         {
-            work = Task.Run(() => Program.Run(o, o.Package, Progress, Confirm));
+            work = Task.Run(() => Program.Run(o, Progress, Confirm));
             await work;
             Environment.ExitCode = 0;
             status.Text = T("Setup finished.");
