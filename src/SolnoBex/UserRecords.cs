@@ -34,7 +34,7 @@ internal static class UserRecords
     internal sealed record Snapshot(string DataRoot, string InstallRoot, string Vault, string Manifest, Entry[] Files, int SkippedLinks);
     /// Copy the personal-record files. Reparse points in the data folder or an old app copy
     /// are skipped and counted, so the backup never follows data outside SYVIREN.
-    internal static Snapshot Capture(string dataRoot, string installRoot, string sourceRoot, string backupRoot, string version)
+    internal static Snapshot? Capture(string dataRoot, string installRoot, string sourceRoot, string backupRoot, string version)
     {
         try { return CaptureCore(dataRoot, installRoot, sourceRoot, backupRoot, version); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -42,7 +42,7 @@ internal static class UserRecords
             throw new BackupException(ex);
         }
     }
-    static Snapshot CaptureCore(string dataRoot, string installRoot, string sourceRoot, string backupRoot, string version)
+    static Snapshot? CaptureCore(string dataRoot, string installRoot, string sourceRoot, string backupRoot, string version)
     {
         var list = new List<Entry>();
         int skipped = 0;
@@ -52,10 +52,10 @@ internal static class UserRecords
         // removed by the update.
         if (Inside(vault, dataRoot) || Inside(vault, installRoot))
             throw new IOException("The record backup must be outside the app and data folders.");
-        foreach (var source in new[] { ("data", dataRoot), ("legacy", installRoot) })
+        foreach (var source in new[] { (Group: "data", Root: dataRoot), (Group: "legacy", Root: installRoot) })
         {
-            if (!Directory.Exists(source.Item2)) continue;
-            var stack = new Stack<string>(); stack.Push(source.Item2);
+            if (!Directory.Exists(source.Root)) continue;
+            var stack = new Stack<string>(); stack.Push(source.Root);
             while (stack.Count > 0)
             {
                 string dir = stack.Pop();
@@ -64,28 +64,28 @@ internal static class UserRecords
                 if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0) { skipped++; continue; }
                 // The source tree is skipped when it sits inside the data folder, so the app's own
                 // code is not captured as a record.
-                if (source.Item1 == "data" && (dir.Equals(sourceRoot, StringComparison.OrdinalIgnoreCase) || Inside(dir, sourceRoot))) continue;
+                if (source.Group == "data" && (dir.Equals(sourceRoot, StringComparison.OrdinalIgnoreCase) || Inside(dir, sourceRoot))) continue;
                 foreach (string child in Directory.EnumerateDirectories(dir))
                 {
-                    string childRel = Path.GetRelativePath(source.Item2, child);
+                    string childRel = Path.GetRelativePath(source.Root, child);
                     // A data folder is left out when any segment of its relative path names a
                     // cache, e.g. "talk/Cache/x" is skipped because of "Cache".
-                    if (source.Item1 == "data" && childRel.Split(Path.DirectorySeparatorChar).Any(p => CacheFolders.Contains(p, StringComparer.OrdinalIgnoreCase))) continue;
+                    if (source.Group == "data" && childRel.Split(Path.DirectorySeparatorChar).Any(p => CacheFolders.Contains(p, StringComparer.OrdinalIgnoreCase))) continue;
                     // In an old app copy only folders matching Personal are entered; this tests
                     // the first segment, so once a top-level personal folder is accepted,
                     // everything beneath it follows.
-                    if (source.Item1 == "legacy" && !Personal(childRel)) continue;
+                    if (source.Group == "legacy" && !Personal(childRel)) continue;
                     stack.Push(child);
                 }
                 foreach (string file in Directory.EnumerateFiles(dir))
                 {
                     var info = new FileInfo(file);
-                    string rel = Path.GetRelativePath(source.Item2, file);
+                    string rel = Path.GetRelativePath(source.Root, file);
                     if ((info.Attributes & FileAttributes.ReparsePoint) != 0) { skipped++; continue; }
                     // Model files and runtime lock markers are not personal content.
                     if (info.Extension.Equals(".gguf", StringComparison.OrdinalIgnoreCase) ||
                         new[] { "LOCK", "lockfile", "SingletonLock", "SingletonSocket", "SingletonCookie" }.Contains(info.Name, StringComparer.OrdinalIgnoreCase)) continue;
-                    if (source.Item1 == "legacy" && !Personal(rel)) continue;
+                    if (source.Group == "legacy" && !Personal(rel)) continue;
                     string sum = ""; long bytes = 0, stamp = 0; bool done = false;
                     // Up to three attempts, 100 ms apart; only the first two swallow an
                     // IOException, so the third failure propagates and stops the backup.
@@ -96,23 +96,23 @@ internal static class UserRecords
                             info.Refresh(); bytes = info.Length; stamp = info.LastWriteTimeUtc.Ticks;
                             sum = Hash(file);
                             Normal(objects);
-                            string object_ = Path.Combine(objects, sum + ".bin");
-                            if (File.Exists(object_) && (File.GetAttributes(object_) & FileAttributes.ReparsePoint) != 0)
+                            string stored = Path.Combine(objects, sum + ".bin");
+                            if (File.Exists(stored) && (File.GetAttributes(stored) & FileAttributes.ReparsePoint) != 0)
                                 throw new IOException("A personal-record recovery file is a link.");
                             // An object is reused only when its length and hash still equal the
                             // source's; otherwise a fresh copy replaces it, so a truncated or
                             // damaged object from an earlier run is overwritten.
-                            if (!File.Exists(object_) || new FileInfo(object_).Length != bytes || Hash(object_) != sum)
+                            if (!File.Exists(stored) || new FileInfo(stored).Length != bytes || Hash(stored) != sum)
                             {
                                 // The copy goes to a uniquely named part file and is checked
                                 // before the move, so objects/<hash>.bin never holds content other
                                 // than that hash, even if two captures run at once.
-                                string partial = object_ + "." + Guid.NewGuid().ToString("N") + ".part";
+                                string partial = stored + "." + Guid.NewGuid().ToString("N") + ".part";
                                 try
                                 {
                                     File.Copy(file, partial);
                                     if (new FileInfo(partial).Length != bytes || Hash(partial) != sum) throw new IOException("Personal records are still changing. Retry after SYVIREN closes.");
-                                    File.Move(partial, object_, true);
+                                    File.Move(partial, stored, true);
                                 }
                                 finally { if (File.Exists(partial)) File.Delete(partial); }
                             }
@@ -127,7 +127,7 @@ internal static class UserRecords
                         catch (IOException) when (attempt < 2) { System.Threading.Thread.Sleep(100); }
                     }
                     if (!done) throw new IOException("The personal-record backup could not finish. The app was not replaced.");
-                    list.Add(new Entry(source.Item1, rel, bytes, stamp, sum));
+                    list.Add(new Entry(source.Group, rel, bytes, stamp, sum));
                 }
             }
         }
