@@ -104,7 +104,7 @@ sealed class InstallEngine
     /// The length check comes first so the two full SHA-256 reads happen only for equal-size files,
     /// which keeps reruns over multi-gigabyte models cheap.
     /// </summary>
-    static bool SameModel(string from,string to)
+    static bool SameFile(string from,string to)
     {
         var a=new FileInfo(from);var b=new FileInfo(to);if(!b.Exists||a.Length!=b.Length) return false;
         using FileStream fa=File.OpenRead(from),fb=File.OpenRead(to);return SHA256.HashData(fa).SequenceEqual(SHA256.HashData(fb));
@@ -204,7 +204,7 @@ sealed class InstallEngine
             EnsureNormalDirectory(Path.GetDirectoryName(to)!);
             if(File.Exists(to)&&(File.GetAttributes(to)&FileAttributes.ReparsePoint)!=0) throw new InvalidOperationException("Destination contains a reparse point");
             long size=new FileInfo(from).Length;
-            if(SameModel(from,to))
+            if(SameFile(from,to))
             {
                 SetupLog.Write("skip unchanged file "+relative+" bytes="+size.ToString());done+=size;progress((done,total,relative));
                 continue;
@@ -277,28 +277,27 @@ sealed class InstallEngine
                 string delete=Path.GetFullPath(Path.Combine(target,old));
                 if(delete.StartsWith(target+@"\",StringComparison.OrdinalIgnoreCase)&&File.Exists(delete)){File.Delete(delete);SetupLog.Write("remove stale "+old);}
             }
-        int skipped=UserRecords.RestoreMissing(records);
-        SetupLog.Write("personal records restored missing="+skipped);
+        int restored=UserRecords.RestoreMissing(records);
+        SetupLog.Write("personal records restored missing="+restored);
         if(!File.Exists(Path.Combine(target,"SYVIREN.exe"))) throw new FileNotFoundException("The copied app is missing. Check Windows Security protection history.",Path.Combine(target,"SYVIREN.exe"));
         // A final hash check of the copied exe; on mismatch the marker, shortcuts and registry
         // entry are not written.
-        if(!SameModel(from:Path.Combine(source,"SYVIREN.exe"),to:Path.Combine(target,"SYVIREN.exe"))) throw new InvalidDataException("The copied app differs from the verified source. Installation was not marked complete.");
+        if(!SameFile(from:Path.Combine(source,"SYVIREN.exe"),to:Path.Combine(target,"SYVIREN.exe"))) throw new InvalidDataException("The copied app differs from the verified source. Installation was not marked complete.");
         // Installed files are replaced/removed; user data and caches stay under their configured folder.
         SetupLog.Write("user data and active download cache kept at "+dataPath);
-        string installedVersion=version;
         // Without an old marker, an update writes files only, so uninstall, which requires the
         // marker, cannot later delete this folder.
         if(o.Update&&oldMarker is null)
         {
             // user/working folder, no record of us installing here: don't claim ownership
-            SetupLog.Write("updated a folder the setup didn't install: files only, version="+installedVersion+" files="+filesToCopy.Length);
+            SetupLog.Write("updated a folder the setup didn't install: files only, version="+version+" files="+filesToCopy.Length);
         }
         else
         {
-        File.WriteAllText(MarkerPath,JsonSerializer.Serialize(new Marker(installedVersion,current.Order().ToArray())));
+        File.WriteAllText(MarkerPath,JsonSerializer.Serialize(new Marker(version,current.Order().ToArray())));
         EmbeddedPackage.CopyInstaller(Path.Combine(target,"Uninstall.exe"));
-        MakeShortcuts();WriteUninstallRegistry(installedVersion,total);
-        SetupLog.Write((o.Update?"updated":"installed")+" version="+installedVersion+" files="+filesToCopy.Length);
+        MakeShortcuts();WriteUninstallRegistry(version,total);
+        SetupLog.Write((o.Update?"updated":"installed")+" version="+version+" files="+filesToCopy.Length);
         }
         progress((total,total,"done"));
         if(o.Launch&&!o.Test){Process.Start(new ProcessStartInfo(Path.Combine(target,"SYVIREN.exe")){UseShellExecute=true,WorkingDirectory=target});SetupLog.Write("launch SYVIREN.exe");}
