@@ -36,7 +36,7 @@ public static class Downloads
             return "Another operation is using this file. Let the other download or setup finish, then retry, or choose a different folder.";
         if (error is IOException && code is 112 or 39)
             return "There is not enough free disk space. Free some space or choose another drive, then retry.";
-        if (error is HttpRequestException hrEx && hrEx.HttpRequestError == HttpRequestError.NameResolutionError)
+        if (error is HttpRequestException lookup && lookup.HttpRequestError == HttpRequestError.NameResolutionError)
             return "The download address could not be found. Check the address and connection, or try the publisher's alternate address.";
         if (error is HttpRequestException tls && tls.HttpRequestError == HttpRequestError.SecureConnectionError)
             return "A secure connection could not be established. Check your computer's clock and network, then retry.";
@@ -349,7 +349,7 @@ public static class Downloads
                     var persisted = 0L;
                     var timer = Stopwatch.StartNew();
                     var target = where;
-                    var curl = 0;
+                    var retry = false;
                     try
                     {
                         using var request = new HttpRequestMessage(HttpMethod.Get, target);
@@ -421,7 +421,7 @@ public static class Downloads
                         // uses up one of its error attempts.
                         attempt--;
                     }
-                    catch (Exception failure) when (failure is not InvalidDataException && !stop.IsCancellationRequested && attempt < 4) { curl = 1; }
+                    catch (Exception failure) when (failure is not InvalidDataException && !stop.IsCancellationRequested && attempt < 4) { retry = true; }
                     catch
                     {
                         Interlocked.Add(ref done, -persisted);
@@ -430,7 +430,7 @@ public static class Downloads
                         stop.Cancel();
                         throw;
                     }
-                    if (curl == 1)
+                    if (retry)
                     {
                         Interlocked.Add(ref done, -persisted);
                         await Task.Delay(attempt * 500, ct);
